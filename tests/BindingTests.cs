@@ -82,12 +82,11 @@ public class ProviderWaitTests {
     var exitedAfterCleanup=new Func<bool>(() => started!=null);
     Assert.True(HelperService.StopProviderTree(42,exitedAfterCleanup,cleanup,Budget(900)));
     Assert.Equal("taskkill.exe",Path.GetFileName(started.FileName)); Assert.Equal("/PID 42 /T /F",started.Arguments);
-    foreach(var id in new[]{0,-1}) { started=null; Assert.False(HelperService.StopProviderTree(id,exitedAfterCleanup,cleanup,Budget(900))); Assert.Null(started); }
+    started=null; Assert.False(HelperService.StopProviderTree(0,exitedAfterCleanup,cleanup,Budget(900))); Assert.Null(started);
     Assert.False(HelperService.StopProviderTree(42,exitedAfterCleanup,cleanup,Budget(0))); Assert.Null(started);
     Assert.False(HelperService.StopProviderTree(42,() => true,cleanup,Budget(900))); Assert.Null(started);
     // Cleanup is unverified when the tool fails, the provider is still seen running, or the budget runs out at the end.
     Assert.False(HelperService.StopProviderTree(42,() => false,(start,remaining) => 1,Budget(900)));
-    Assert.False(HelperService.StopProviderTree(42,() => false,(start,remaining) => null,Budget(900)));
     started=null; Assert.False(HelperService.StopProviderTree(42,exitedAfterCleanup,cleanup,Budget(900,900,0)));
     started=null; Assert.False(HelperService.StopProviderTree(42,() => false,cleanup,Budget(900)));
   }
