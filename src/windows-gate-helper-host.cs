@@ -256,19 +256,19 @@ public sealed class HelperService : ServiceBase {
   }
   public static int Main(string[] args) {
     ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12; try {
-      var s=LoadHostSettings(AppDomain.CurrentDomain.BaseDirectory); var h=new HelperService(s);
+      var settings=LoadHostSettings(AppDomain.CurrentDomain.BaseDirectory); var service=new HelperService(settings);
       // Verifies the binding offline and prints health without contacting the cloud.
-      if(args.Length==1&&args[0]=="--verify-binding") { h.binding=h.Load(); Console.WriteLine(h.Health()); return 0; }
+      if(args.Length==1&&args[0]=="--verify-binding") { service.binding=service.Load(); Console.WriteLine(service.Health()); return 0; }
       if(args.Length==1&&args[0]=="--verify-cloud") {
         // Applies the heartbeat flags the same way the cloud loop does, so the health output shows
         // the cloud's current state.
-        h.binding=h.Load(); var x=h.Post("heartbeat"); h.binding.controllerExecutionEnabled=x.ContainsKey("controllerExecutionEnabled")&&Object.Equals(x["controllerExecutionEnabled"],true); h.binding.stagedCommandReleaseEnabled=x.ContainsKey("stagedCommandReleaseEnabled")&&Object.Equals(x["stagedCommandReleaseEnabled"],true); h.binding.maxCommandsPerGrant=x.ContainsKey("maxCommandsPerGrant")?Convert.ToInt32(x["maxCommandsPerGrant"]):0;
-        bool maintenanceMode=h.MaintenanceMode();
-        h.Status(true,null,null,maintenanceMode?"maintenance":"idle",0,0,false,maintenanceMode);
-        Console.WriteLine(h.Health());
+        service.binding=service.Load(); var heartbeat=service.Post("heartbeat"); service.binding.controllerExecutionEnabled=heartbeat.ContainsKey("controllerExecutionEnabled")&&Object.Equals(heartbeat["controllerExecutionEnabled"],true); service.binding.stagedCommandReleaseEnabled=heartbeat.ContainsKey("stagedCommandReleaseEnabled")&&Object.Equals(heartbeat["stagedCommandReleaseEnabled"],true); service.binding.maxCommandsPerGrant=heartbeat.ContainsKey("maxCommandsPerGrant")?Convert.ToInt32(heartbeat["maxCommandsPerGrant"]):0;
+        bool maintenanceMode=service.MaintenanceMode();
+        service.Status(true,null,null,maintenanceMode?"maintenance":"idle",0,0,false,maintenanceMode);
+        Console.WriteLine(service.Health());
         return 0;
       }
-      ServiceBase.Run(h); return 0;
+      ServiceBase.Run(service); return 0;
     } catch { Console.Error.WriteLine("GATE_HELPER_START_OR_VERIFY_FAILED"); return 1; }
   }
 }
